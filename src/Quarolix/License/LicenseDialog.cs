@@ -29,8 +29,9 @@ namespace Quarolix.License
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
             StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(520, 240);
-            var box = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16) };
+            AutoSize = true;
+            AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            var box = new FlowLayoutPanel { AutoSize = true, MinimumSize = new Size(360, 0), FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(16) };
             box.Controls.Add(new Label { Text = name, AutoSize = true, Font = new Font(Font.FontFamily, 13f, FontStyle.Bold) });
             box.Controls.Add(new Label { Text = Describe(g), AutoSize = true, ForeColor = g.Locked ? p.Red : g.Remind ? p.Warn : p.Green });
             if (g.Locked) box.Controls.Add(new Label { Text = limitedText, AutoSize = true, MaximumSize = new Size(480, 0) });
