@@ -58,12 +58,12 @@ namespace FolderMove
             Controls.Add(log);
             Controls.Add(Row(DockStyle.Top, who, licence, Btn("🎨 主題", b => themeMenu.Show(b, 0, b.Height))));
             parent.TextChanged += delegate { ShowTargets(); };
-            licence.LinkClicked += delegate { new LicenseDialog(AppName, Product, gate, Limited).Show(this); };
+            licence.LinkClicked += delegate { ShowLicence(); };
 
             if (!NoLicenseStart)
             {
                 gate = LicenseGate.Check(Product);
-                Shown += delegate { if (gate.Locked || gate.Remind) new LicenseDialog(AppName, Product, gate, Limited).Show(this); };
+                Shown += delegate { if (gate.Locked || gate.Remind) ShowLicence(); };
             }
             ShowMode();
             RefreshList();
@@ -99,6 +99,8 @@ namespace FolderMove
             licence.Text = "授權：" + LicenseDialog.Describe(gate);
             licence.LinkColor = gate.Locked ? p.Red : gate.Remind ? p.Warn : p.Green;
         }
+
+        void ShowLicence() { new LicenseDialog(AppName, Product, gate, Limited).Show(this); }
 
         /// <summary>畫面截圖用：不問伺服器，直接換成這個模式的顯示與限制。</summary>
         public void ForceLicenseModeForShot(LicMode mode)
