@@ -18,8 +18,9 @@ namespace FolderMove
 {
     class MainForm : Form
     {
-        const string Product = "foldermove", AppName = "brinolia-個人資料夾搬家";
-        const string Limited = "查看目前位置、重啟檔案總管、搬回 Windows 預設位置照常可以用（搬出去的資料夾一定搬得回來）。\n" +
+        internal const string Product = "foldermove", AppName = "brinolia-個人資料夾搬家";
+        // 授權受限時還能用與暫停的功能
+        internal const string Limited = "查看目前位置、重啟檔案總管、搬回 Windows 預設位置照常可以用（搬出去的資料夾一定搬得回來）。\n" +
             "暫停使用的是：搬到其他位置、修正桌面圖示設定。";
 
         /// <summary>Set before the form is constructed, so that startup skips its licence step.</summary>

@@ -26,11 +26,9 @@ namespace FolderMove
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             if (args.Length >= 2 && args[0] == "--licensecheck")
-                return LicenseGate.CliCheck(args[1], "foldermove", "brinolia-個人資料夾搬家");
+                return LicenseGate.CliCheck(args[1], MainForm.Product, MainForm.AppName);
             if (args.Length >= 3 && args[0] == "--licenseshot")
-                return LicenseDialog.Shot(args[1], args[2], "foldermove", "brinolia-個人資料夾搬家",
-                    "查看目前位置、重啟檔案總管、搬回 Windows 預設位置照常可以用（搬出去的資料夾一定搬得回來）。\n" +
-                    "暫停使用的是：搬到其他位置、修正桌面圖示設定。", null);
+                return LicenseDialog.Shot(args[1], args[2], MainForm.Product, MainForm.AppName, MainForm.Limited, null);
             if (args.Length >= 2 && args[0] == "--shot")
             {
                 // Set before the form is constructed so that startup skips its licence step.
