@@ -96,17 +96,20 @@ public static class XyTheme
         }
     }
 
-    static Dictionary<string, int> ReadAll()
+    static Dictionary<string, int> ReadAll(out bool whole)
     {
         var map = new Dictionary<string, int>(StringComparer.Ordinal);
+        whole = !File.Exists(FilePath);
         try
         {
             string raw = File.ReadAllText(FilePath, Encoding.UTF8);
             // This is a regex scan, not a JSON parser: every quoted key followed by an integer is
-            // taken, and a later duplicate overwrites an earlier one. A read failure or int
-            // overflow ends the scan, and whatever was parsed before that point is returned.
+            // taken, and a later duplicate overwrites an earlier one. A value that overflows int is
+            // skipped; a read failure returns whatever was parsed with whole left false.
+            int v;
             foreach (Match m in Regex.Matches(raw, "\"((?:[^\"\\\\]|\\\\.)*)\"\\s*:\\s*(-?\\d+)"))
-                map[Regex.Unescape(m.Groups[1].Value)] = int.Parse(m.Groups[2].Value);
+                if (int.TryParse(m.Groups[2].Value, out v)) map[Regex.Unescape(m.Groups[1].Value)] = v;
+            whole = true;
         }
         catch { }
         return map;
@@ -273,7 +276,7 @@ public static class XyTheme
         // A non-numeric override still counts as test mode but skips this branch, so the stored
         // choice is read.
         if (TestMode && int.TryParse(ov, out m)) { Index = (m >= 0 && m < All.Length) ? m : Default; return; }
-        Dictionary<string, int> map = ReadAll();
+        Dictionary<string, int> map = ReadAll(out _);
         int v;
         Index = (map.TryGetValue(AppKey, out v) && v >= 0 && v < All.Length) ? v : Default;
     }
@@ -285,8 +288,9 @@ public static class XyTheme
         Index = (i >= 0 && i < All.Length) ? i : Default;
         if (TestMode) return;   // 試跑不碰生產偏好檔
         // The file is re-read so that entries other tools wrote since start are kept; only this
-        // AppKey changes.
-        Dictionary<string, int> map = ReadAll();
+        // AppKey changes. A file that exists but could not be read is left as it is.
+        Dictionary<string, int> map = ReadAll(out bool whole);
+        if (!whole) return;
         map[AppKey] = Index;
         var sb = new StringBuilder("{\n");
         int i2 = 0, n = map.Count;
