@@ -35,9 +35,9 @@ public static class XyTheme
     /// In a light palette only the four surface colours vary; accent, text, log and field colours
     /// are the same for every light theme.
     /// </summary>
-    static RalnoVik Light(string name, int bg, int card, int cardHi, int line)
+    static ThemePalette Light(string name, int bg, int card, int cardHi, int line)
     {
-        return new RalnoVik { Name = name, Dark = false,
+        return new ThemePalette { Name = name, Dark = false,
             Bg = C(bg), Card = C(card), CardHi = C(cardHi), Line = C(line),
             Gold = C(0x9A6512), GoldHi = C(0xB8781A), OnGold = C(0xFFFFFF),
             Text = C(0x2B2520), Dim = C(0x6B645A),
@@ -45,17 +45,17 @@ public static class XyTheme
             LogBg = C(0xFFFFFF), Field = C(0xFFFFFF) };
     }
 
-    static RalnoVik[] BuildAll()
+    static ThemePalette[] BuildAll()
     {
         // The dark palette is built inline because its accents differ from the shared light ones,
         // and it is the only entry with Dark set.
-        RalnoVik d = new RalnoVik { Name = "深色", Dark = true,
+        ThemePalette d = new ThemePalette { Name = "深色", Dark = true,
             Bg = C(0x1A1A20), Card = C(0x24242C), CardHi = C(0x32323C), Line = C(0x3A3A45),
             Gold = C(0xD4A94A), GoldHi = C(0xE6BB56), OnGold = C(0x1A1A20),
             Text = C(0xE8E4DA), Dim = C(0x96938C),
             Green = C(0x7CC98A), Red = C(0xF07A6A), Warn = C(0xE8C060), Blue = C(0x7AA7E8),
             LogBg = C(0x1A1A20), Field = C(0x26262E) };
-        return new RalnoVik[] {
+        return new ThemePalette[] {
             d,
             Light("米色", 0xF6F1E6, 0xFBF8F1, 0xE8DFCC, 0xCFC3AB),   // 暖紙
             Light("淺藍", 0xCCFFFF, 0xE8FFFF, 0xAEE8EC, 0x8FC9CF),
@@ -66,13 +66,13 @@ public static class XyTheme
     /// <summary>
     /// Built once at type initialisation; P indexes this array directly, so it must never be empty.
     /// </summary>
-    public static readonly RalnoVik[] All = BuildAll();
+    public static readonly ThemePalette[] All = BuildAll();
     /// <summary>
     /// Public and writable; setting it outside 0..All.Length-1 without the clamping in Load or Save
     /// makes P throw.
     /// </summary>
     public static int Index = Default;
-    public static RalnoVik P { get { return All[Index]; } }
+    public static ThemePalette P { get { return All[Index]; } }
 
     static string FilePath
     {
@@ -119,10 +119,10 @@ public static class XyTheme
     /// Matches the whole ARGB value against the old palette's roles in a fixed order, so when two
     /// roles share a value the earlier one wins; anything unmatched is returned unchanged.
     /// </summary>
-    public static Color Remap(Color c, RalnoVik o)
+    public static Color Remap(Color c, ThemePalette o)
     {
         int a = c.ToArgb();
-        RalnoVik n = P;
+        ThemePalette n = P;
         if (a == o.Gold.ToArgb()) return n.Gold;
         if (a == o.Green.ToArgb()) return n.Green;
         if (a == o.Red.ToArgb()) return n.Red;
@@ -150,7 +150,7 @@ public static class XyTheme
     /// True means the background may be replaced: system, empty, transparent, legacy, or any
     /// surface colour of old, which may be null on the first paint.
     /// </summary>
-    static bool IsOldBack(Color c, RalnoVik old)
+    static bool IsOldBack(Color c, ThemePalette old)
     {
         if (c.IsSystemColor || c == Color.Empty || c == Color.Transparent) return true;
         foreach (int l in LegacyBack) if (Is(c, l)) return true;
@@ -165,9 +165,9 @@ public static class XyTheme
     /// Text or Dim, legacy dark foregrounds to Text, a Remap against old, and finally colours
     /// already in the new palette kept as they are.
     /// </summary>
-    public static Color MapFore(Color c, RalnoVik old)
+    public static Color MapFore(Color c, ThemePalette old)
     {
-        RalnoVik n = P;
+        ThemePalette n = P;
         if (c.IsKnownColor && !c.IsSystemColor)
         {
             switch (c.Name)
@@ -214,9 +214,9 @@ public static class XyTheme
         return p.Bg;       // Label／Panel／Form 一律主題底色
     }
 
-    public static void Paint(Control c, RalnoVik old)
+    public static void Paint(Control c, ThemePalette old)
     {
-        RalnoVik p = P;
+        ThemePalette p = P;
         // Only colours IsOldBack accepts are replaced, so colours set deliberately in code survive
         // a theme change.
         if (IsOldBack(c.BackColor, old)) c.BackColor = BackFor(c);
@@ -308,7 +308,7 @@ public static class XyTheme
     }
 
     /// <summary>「🎨 主題」按鈕用的下拉：列出所有色系，勾出目前的那個；選了立刻換＋自動記憶。</summary>
-    public static ContextMenuStrip Menu(Action<RalnoVik> apply)
+    public static ContextMenuStrip Menu(Action<ThemePalette> apply)
     {
         var m = new ContextMenuStrip();
         // Items are rebuilt on every open, so the check mark follows Index even if it changed
@@ -325,7 +325,7 @@ public static class XyTheme
                 it.Checked = (i == Index);
                 // P is read before Save changes Index, so apply receives the previous palette that
                 // Paint needs as old.
-                it.Click += delegate { RalnoVik old = P; Save(ii); apply(old); };
+                it.Click += delegate { ThemePalette old = P; Save(ii); apply(old); };
                 m.Items.Add(it);
             }
         };

@@ -96,7 +96,7 @@ namespace FolderMove
 
         void ShowMode()
         {
-            RalnoVik p = XyTheme.P;
+            ThemePalette p = XyTheme.P;
             licence.Text = "授權：" + LicenseDialog.Describe(gate);
             licence.LinkColor = gate.Locked ? p.Red : gate.Remind ? p.Warn : p.Green;
         }

@@ -59,7 +59,7 @@ namespace FolderMove
 /// <summary>
 /// Holds a named colour set with a dark flag.
 /// </summary>
-public sealed class RalnoVik
+public sealed class ThemePalette
 {
     public string Name;
     public bool Dark;

@@ -24,7 +24,7 @@ namespace Quarolix.License
 
         public LicenseDialog(string name, string product, LicenseGate g, string limitedText)
         {
-            RalnoVik p = XyTheme.P;
+            ThemePalette p = XyTheme.P;
             Text = name + " － 授權（" + product + "）";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
