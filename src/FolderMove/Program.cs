@@ -40,7 +40,7 @@ namespace FolderMove
                     // mode switch.
                     Application.DoEvents();
                     if (args.Length >= 3)
-                        mf.ForceLicenseModeForShot((Quarolix.License.LicMode)Enum.Parse(typeof(Quarolix.License.LicMode), args[2]));
+                        mf.ForceLicenseModeForShot((LicMode)Enum.Parse(typeof(LicMode), args[2]));
                     Application.DoEvents();
                     using (Bitmap bmp = new Bitmap(mf.Width, mf.Height))
                     {
