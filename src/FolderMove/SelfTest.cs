@@ -373,8 +373,8 @@ namespace FolderMove
             // Both sections are read from the real HideDesktopIcons key, giving 1, 0 or -1 as the
             // trailing legend explains.
             foreach (var it in DeskIcons.Items)
-                sb.AppendLine("桌面圖示\t" + it[0] + "\tNewStartPanel=" + DeskIcons.Read(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\HideDesktopIcons", 0, it[1]) +
-                              "\tClassicStartMenu=" + DeskIcons.Read(Registry.CurrentUser, @"Software\Microsoft\Windows\CurrentVersion\Explorer\HideDesktopIcons", 1, it[1]) + "\t（1 顯示／0 隱藏／-1 沒有值）");
+                sb.AppendLine("桌面圖示\t" + it[0] + "\tNewStartPanel=" + DeskIcons.Read(Registry.CurrentUser, DeskIcons.BaseKey, 0, it[1]) +
+                              "\tClassicStartMenu=" + DeskIcons.Read(Registry.CurrentUser, DeskIcons.BaseKey, 1, it[1]) + "\t（1 顯示／0 隱藏／-1 沒有值）");
             File.WriteAllText(outFile, sb.ToString(), Encoding.UTF8);
             return 0;
         }
